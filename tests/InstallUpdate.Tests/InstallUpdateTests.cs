@@ -62,7 +62,7 @@ namespace InstallUpdate.Tests
             Assert.True(File.Exists(Path.Combine(upd, "VmPro.dll")));
             Assert.True(File.Exists(Path.Combine(upd, "InstallUpdate.exe")));
             Assert.Equal(
-                new[] { "3.2.1", "readme.txt=" + Md5(box, "readme.txt"), "sub\\b.txt=" + Md5(box, "sub/b.txt"), "VmPro.dll=" + Md5(box, "VmPro.dll") }.OrderBy(l => l),
+                new[] { "3.2.1", "readme.txt=" + Md5(box, "readme.txt"), "sub\\b.txt=" + Md5(box, "sub\\b.txt"), "VmPro.dll=" + Md5(box, "VmPro.dll") }.OrderBy(l => l),
                 RegistryLines().OrderBy(l => l));
             Assert.True(BoxStarted(10000), "the box was not started after OK");
         }
@@ -88,8 +88,8 @@ namespace InstallUpdate.Tests
             foreach (XElement file in files)
             {
                 string relativePath = file.Attribute("RelativePath").Value;
-                Assert.Equal(contents[file.Attribute("Name").Value], File.ReadAllText(Path.Combine(box, relativePath.TrimStart('\\').Replace('\\', '/'))));
-                Assert.False(File.Exists(Path.Combine(upd, relativePath.TrimStart('\\').Replace('\\', '/'))));
+                Assert.Equal(contents[file.Attribute("Name").Value], File.ReadAllText(Local(box, relativePath)));
+                Assert.False(File.Exists(Local(upd, relativePath)));
             }
             Assert.True(File.Exists(Path.Combine(upd, "InstallUpdate.exe")));
             Assert.Equal(
@@ -227,13 +227,16 @@ namespace InstallUpdate.Tests
 
         private static string Put(string dir, string relativePath, string content)
         {
-            string path = Path.Combine(dir, relativePath.TrimStart('\\').Replace('\\', '/'));
+            string path = Local(dir, relativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, content);
             return path;
         }
 
-        private static string Md5(string dir, string relativePath) => Program.ComputeMD5(Path.Combine(dir, relativePath));
+        /// <summary>A relative path of the lists, in either form, under a folder of this machine.</summary>
+        private static string Local(string dir, string relativePath) => Path.Combine(dir, relativePath.TrimStart('\\').Replace('\\', '/'));
+
+        private static string Md5(string dir, string relativePath) => Program.ComputeMD5(Local(dir, relativePath));
 
         private static int FreePort()
         {
