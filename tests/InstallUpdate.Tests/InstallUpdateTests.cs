@@ -79,7 +79,7 @@ namespace InstallUpdate.Tests
             }
             Process running = StartRunningBox();
             int port = FreePort();
-            Process server = Start("python3", $"-m http.server {port} --bind 127.0.0.1 --directory \"{Path.Combine(Checkout, "stubs")}\"");
+            Start("python3", $"-m http.server {port} --bind 127.0.0.1 --directory \"{Path.Combine(Checkout, "stubs")}\"");
             WaitForPort(port);
 
             Run(new[] { "Cancel" }, $"http://127.0.0.1:{port}/update.xml", boxExe);
