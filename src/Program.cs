@@ -161,6 +161,10 @@ namespace InstallUpdate
                         if (args != null && args.Length == 2 && installPath.Replace("\\", "/").Contains("/"))
                         {
                             Dictionary<string, string> dic = GetXmlFileList(args[0]);
+                            if (dic == null)
+                            {
+                                return;
+                            }
 
                             Process[] ps = Process.GetProcesses();
                             foreach (Process process in ps)

@@ -124,13 +124,14 @@ namespace InstallUpdate.Tests
         }
 
         [Fact]
-        public void UriStartWithAListThatCannotBeReadInstallsNothing()
+        public void UriStartWithAListThatCannotBeReadInstallsNothingAndLeavesTheBoxRunning()
         {
             Put(upd, "readme.txt", "hello world\n");
+            Process running = StartRunningBox();
 
-            // The list's own error, then the updater's.
-            Run(new[] { "OK", "OK" }, $"http://127.0.0.1:{FreePort()}/update.xml", boxExe);
+            Run(new[] { "OK" }, $"http://127.0.0.1:{FreePort()}/update.xml", boxExe);
 
+            Assert.False(running.HasExited, "the running box was stopped");
             Assert.False(File.Exists(Path.Combine(box, "readme.txt")));
             Assert.True(File.Exists(Path.Combine(upd, "readme.txt")));
             Assert.Null(RegistryLines());
