@@ -617,9 +617,9 @@ namespace InstallUpdate
                 Dictionary<string, string> fileListDict = new Dictionary<string, string>();
                 foreach (var info in list)
                 {
-                    if (!fileListDict.ContainsKey(info.MD5))
+                    if (!fileListDict.ContainsKey(info.RelativePath))
                     {
-                        fileListDict[info.MD5] = info.RelativePath;
+                        fileListDict[info.RelativePath] = info.RelativePath;
                     }
 
                 }
