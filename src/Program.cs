@@ -59,16 +59,16 @@ namespace InstallUpdate
                             if (File.Exists(path))
                             {
                                 byte[] buffer = File.ReadAllBytes(path);
-                                byte[] buffer2 = EN_DECrypt(buffer, installPassWord);
-                                using (MemoryStream stream = new MemoryStream(buffer2))
+                                byte[] decrypted = EN_DECrypt(buffer, installPassWord);
+                                using (MemoryStream stream = new MemoryStream(decrypted))
                                 {
                                     BinaryFormatter formatter = new BinaryFormatter();
                                     formatter.Binder = new FileListBinder();
-                                    object obj2 = formatter.Deserialize(stream);
+                                    object deserialized = formatter.Deserialize(stream);
 
-                                    if (obj2 is HashSet<string>)
+                                    if (deserialized is HashSet<string>)
                                     {
-                                        HashSet<string> fileList = obj2 as HashSet<string>;
+                                        HashSet<string> fileList = deserialized as HashSet<string>;
                                         string tempPath = Application.StartupPath;
                                         string dir = Path.GetDirectoryName(installPath);
                                         foreach (string relativePath in fileList)
