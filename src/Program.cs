@@ -481,7 +481,7 @@ namespace InstallUpdate
                             byte[] buffer = new byte[128];
                             while (true)
                             {
-                                int did = stream.Read(buffer, 0, 128);
+                                int did = stream.Read(buffer, 0, buffer.Length);
                                 if (did == 0)
                                 {
                                     break;
